@@ -1,0 +1,32 @@
+using Community.Data;
+using Community.Models;
+
+namespace Community.Services;
+
+public partial class CommentService : ICommentService
+{
+    public async Task<IEnumerable<Comment>> GetCommentsByPostIdAsync(int postId)
+    {
+        return await _repository.GetCommentsForPost(postId);
+    }
+
+    public async Task<Comment> CreateCommentAsync(Comment comment)
+    {
+        return await _repository.AddComment(comment);
+    }
+
+    public async Task<Comment> GetCommentByIdAsync(int id)
+    {
+        return await _repository.GetComment(id);
+    }
+
+    public async Task<Comment> UpdateCommentAsync(Comment comment)
+    {
+        return await _repository.UpdateComment(comment.Id, comment);
+    }
+
+    public async Task DeleteCommentAsync(int id)
+    {
+        await _repository.DeleteComment(id);
+    }
+}
