@@ -1,5 +1,4 @@
 using Community.Data;
-using Community.DTOs;
 using Community.Models;
 using Microsoft.AspNetCore.SignalR;
 
@@ -59,12 +58,12 @@ namespace Community.Services
             var chat = await _repository.GetChatAsync(chatId);
 
             var message = new Message {
-                Timestamp = DateTime.Now,
+                SentAt = DateTime.UtcNow,
                 Content = content,
                 SenderId = senderId,
                 Sender = await _repository.GetUser(senderId),
                 ChatConversation = chat,
-                IsSeen = false,
+                IsRead = false,
                 IsEdited = false,
                 IsDeleted = false
             };

@@ -12,7 +12,10 @@ public partial class CommentService : ICommentService
 
     public async Task<Comment> CreateCommentAsync(Comment comment)
     {
-        return await _repository.AddComment(comment);
+        var created = await _repository.AddComment(comment);
+        // The comment is saved first so the notification can reference its Id.
+        await _notificationService.CreateCommentNotificationAsync(created);
+        return created;
     }
 
     public async Task<Comment> GetCommentByIdAsync(int id)

@@ -17,8 +17,10 @@ namespace Community.Services
             return await context.Posts
                 .Include(p => p.User)
                 .Include(p => p.Group)
-                .Include(p => p.Doc)
-                .Include(p => p.Image)
+                .Include(p => p.Comments).ThenInclude(c => c.User)
+                .Include(p => p.Comments).ThenInclude(c => c.Reactions)
+                .Include(p => p.Reactions)
+                .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }
@@ -33,8 +35,10 @@ namespace Community.Services
             return await context.Posts
                 .Include(p => p.User)
                 .Include(p => p.Group)
-                .Include(p => p.Doc)
-                .Include(p => p.Image)
+                .Include(p => p.Comments).ThenInclude(c => c.User)
+                .Include(p => p.Comments).ThenInclude(c => c.Reactions)
+                .Include(p => p.Reactions)
+                .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
                 .FirstOrDefaultAsync(p => p.Id == id);
         }
 
@@ -60,14 +64,9 @@ namespace Community.Services
                 // Saving an edit always clears the soft-delete flag, so updating a deleted post
                 // makes it visible again while DeletedAt keeps its old value.
                 existingPost.IsDeleted = false; // Ensure post is not deleted
-                existingPost.Content = post.Content;
-                existingPost.DocPath = post.DocPath;
-                existingPost.Doc = post.Doc;
-                existingPost.Type = post.Type;
-                existingPost.ImagePath = post.ImagePath;
-                existingPost.Image = post.Image;
-                existingPost.AccessModifier = post.AccessModifier;
-                existingPost.Status = post.Status;
+                existingPost.Text = post.Text;
+                existingPost.MediaData = post.MediaData;
+                existingPost.MediaType = post.MediaType;
                 existingPost.UpdatedAt = DateTime.UtcNow;
 
                 context.Posts.Update(existingPost);
@@ -103,8 +102,10 @@ namespace Community.Services
             return await context.Posts
                 .Include(p => p.User)
                 .Include(p => p.Group)
-                .Include(p => p.Doc)
-                .Include(p => p.Image)
+                .Include(p => p.Comments).ThenInclude(c => c.User)
+                .Include(p => p.Comments).ThenInclude(c => c.Reactions)
+                .Include(p => p.Reactions)
+                .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
                 .Where(p => p.UserId == userId)
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
@@ -116,22 +117,22 @@ namespace Community.Services
             return await context.Posts
                 .Include(p => p.User)
                 .Include(p => p.Group)
-                .Include(p => p.Doc)
-                .Include(p => p.Image)
+                .Include(p => p.Comments).ThenInclude(c => c.User)
+                .Include(p => p.Comments).ThenInclude(c => c.Reactions)
+                .Include(p => p.Reactions)
+                .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
                 .Where(p => p.GroupId == groupId)
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }
 
         /// <summary>
-        /// Overwrites any GroupId and AccessModifier the caller set, so group posts always carry
-        /// the "Group" modifier.
+        /// Overwrites any GroupId the caller set.
         /// </summary>
         public async Task<Post> CreateGroupPostAsync(Post post, int groupId)
         {
             await using var context = await _contextFactory.CreateDbContextAsync();
             post.GroupId = groupId;
-            post.AccessModifier = "Group";
             context.Posts.Add(post);
             await context.SaveChangesAsync();
             return post;
@@ -147,17 +148,19 @@ namespace Community.Services
 
             // Get posts from:
             // 1. User's own posts
-            // 2. Public posts from all users
+            // 2. Public posts (those without a group) from all users
             // 3. Group posts from groups the user is a member of
             return await context.Posts
                 .Include(p => p.User)
                 .Include(p => p.Group)
-                .Include(p => p.Doc)
-                .Include(p => p.Image)
+                .Include(p => p.Comments).ThenInclude(c => c.User)
+                .Include(p => p.Comments).ThenInclude(c => c.Reactions)
+                .Include(p => p.Reactions)
+                .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
                 .Where(p =>
                     p.UserId == userId ||
-                    p.AccessModifier == "Public" ||
-                    (p.GroupId != null && p.Group.UserGroups.Any(ug => ug.UserId == userId)))
+                    p.GroupId == null ||
+                    (p.GroupId != null && p.Group!.Members.Any(m => m.Id == userId)))
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }

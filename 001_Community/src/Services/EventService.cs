@@ -10,6 +10,7 @@ namespace Community.Services
         {
             return await _context.Events
                 .Where(e => e.GroupId == groupId)
+                .Include(e => e.Attendees)
                 .ToListAsync();
         }
 
@@ -17,6 +18,7 @@ namespace Community.Services
         {
             return await _context.Events
                 .Include(e => e.Group)
+                .Include(e => e.Attendees).ThenInclude(a => a.User)
                 .FirstOrDefaultAsync(e => e.Id == id);
         }
 
@@ -61,9 +63,9 @@ namespace Community.Services
             // Events with any other status are left out.
             return await _context.Events
                 .Where(e => e.VisibilityStatus == VisibilityStatus.Visible ||e.VisibilityStatus == VisibilityStatus.Delisted)
-                .Where(e => e.EndDateTime > now)
+                .Where(e => e.EventDate > now)
                 .Include(e => e.Group)
-                .OrderBy(e => e.StartDateTime)
+                .OrderBy(e => e.EventDate)
                 .ToListAsync();
         }
 
@@ -81,9 +83,10 @@ namespace Community.Services
             // groups.
             return await _context.Events
                 .Where(e => userGroups.Contains(e.GroupId))
-                .Where(e => e.EndDateTime > now)
+                .Where(e => e.EventDate > now)
                 .Include(e => e.Group)
-                .OrderBy(e => e.StartDateTime)
+                .Include(e => e.Attendees)
+                .OrderBy(e => e.EventDate)
                 .ToListAsync();
         }
 
