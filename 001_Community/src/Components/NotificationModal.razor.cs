@@ -213,7 +213,7 @@ namespace Community.Components
             
             if (notification.GroupId.HasValue && notification.Type == NotificationType.EventCreated)
             {
-                NavigationManager.NavigateTo($"/groups/{notification.GroupId.Value}");
+                NavigationManager.NavigateTo($"/group/{notification.GroupId.Value}");
                 await Close();
             }
             else if (notification.PostId.HasValue)
