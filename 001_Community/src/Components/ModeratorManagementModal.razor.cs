@@ -224,7 +224,7 @@ namespace Community.Components
         private async Task LoadModerators()
         {
             isLoading = true;
-            Moderators = await GroupService.GetGroupModeratorsAsync(GroupId);
+            Moderators ??= await GroupService.GetGroupModeratorsAsync(GroupId);
             isLoading = false;
         }
 
