@@ -1,10 +1,14 @@
 using Bunit;
 using Community.Pages;
 using Community.Services;
+using Community.Models;
 using Community.Shared;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -137,6 +141,59 @@ public class ChatTests(TestHost host)
         Assert.Equal(["hi|Ann|ann-id"], received["ben"]);
         Assert.Equal(["hello|Ben|ben-id"], received["ann"]);
         Assert.Empty(received["outsider"]);
+    }
+
+    [Fact]
+    public async Task AMessageSeenLiveInTheOpenConversationIsStoredAsReadAndOneSentAfterClosingIsNot()
+    {
+        // The pages connect to the hub by URL, so it is served by Kestrel on the same database.
+        using var live = new WebApplicationFactory<Program>();
+        live.UseKestrel(0);
+        live.StartServer();
+        var address = live.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var a = await host.NewUserAsync("Ann");
+        var b = await host.NewUserAsync("Ben");
+        using var circuitA = host.Circuit();
+        using var circuitB = host.Circuit();
+        using var ctxA = host.PageContext(circuitA, a);
+        using var ctxB = host.PageContext(circuitB, b);
+        async Task<IRenderedComponent<Chat>> OpenConversation(BunitContext ctx, ApplicationUser other)
+        {
+            ctx.Services.AddSingleton<NavigationManager>(new LiveNavigation(address + "/"));
+            ctx.Services.AddScoped(_ => host.Factory.Services.CreateScope().ServiceProvider.GetRequiredService<IChatService>());
+            var page = ctx.Render<Chat>();
+            WaitUntilLoaded(page);
+            await page.FindAll(".user-card").Single(c => c.TextContent.Contains(other.Email!)).ClickAsync(new());
+            page.WaitForElement("#chatMessagesContainer");
+            return page;
+        }
+        var pageA = await OpenConversation(ctxA, b);
+        var pageB = await OpenConversation(ctxB, a);
+        async Task Send(string text)
+        {
+            pageA.Find("input[placeholder='Type a message...']").Input(text);
+            await pageA.Find("input[placeholder='Type a message...']").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        }
+        async Task<int> UnreadOfBen()
+        {
+            using var scope = host.Circuit();
+            return await scope.ServiceProvider.GetRequiredService<IChatService>().GetUnreadMessageCountAsync(b.Id);
+        }
+
+        await Send("hi");
+        pageB.WaitForAssertion(() => Assert.Equal("hi", pageB.Find(".message-left .message-text").TextContent));
+        for (var i = 0; i < 50 && await UnreadOfBen() != 0; i++) await Task.Delay(100);
+        Assert.Equal(0, await UnreadOfBen());
+
+        await pageB.Find(".btn-close").ClickAsync(new());
+        await Send("later");
+        pageA.WaitForAssertion(() => Assert.Equal(2, pageA.FindAll(".message-right").Count));
+        Assert.Equal(1, await UnreadOfBen());
+    }
+
+    private sealed class LiveNavigation : NavigationManager
+    {
+        public LiveNavigation(string baseUri) => Initialize(baseUri, baseUri);
     }
 
     /// <summary>

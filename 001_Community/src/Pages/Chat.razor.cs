@@ -32,6 +32,9 @@ namespace Community.Pages
         [Inject]
         private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
 
+        [Inject]
+        private IServiceScopeFactory ScopeFactory { get; set; }
+
         private List<ApplicationUser> users = new List<ApplicationUser>();
         private string currentUserId;
         private ApplicationUser currentUser;
@@ -373,7 +376,7 @@ namespace Community.Pages
 
                             // Id -1 marks a message built from a hub event rather than loaded from
                             // storage. SentAt is the time of receipt, not the time of sending.
-                            // IsRead is set because the window is open.
+                            // IsRead is set because the window is open; the store is marked below.
                             var message = new Message
                             {
                                 Id = -1, // Temporary ID
@@ -387,6 +390,14 @@ namespace Community.Pages
 
                             messages.Add(message);
                             await InvokeAsync(StateHasChanged);
+
+                            // The hub's thread must not share the page's context, so the store is
+                            // marked read through a scope of its own.
+                            if (senderId != currentUserId)
+                            {
+                                using var scope = ScopeFactory.CreateScope();
+                                await scope.ServiceProvider.GetRequiredService<IChatService>().MarkMessagesAsReadAsync(currentChat.Id, currentUserId);
+                            }
 
                             // Scroll to bottom
                             await ScrollToBottom();
