@@ -6,6 +6,7 @@ using Community.Services;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.FileProviders;
 
 var builder = WebApplication.CreateBuilder(args);
 // Serves the assets of the packages (Bootstrap from the Identity UI, blazor.server.js) from a build
@@ -55,6 +56,12 @@ if (!app.Environment.IsDevelopment())
 }
 
 app.MapStaticAssets();
+// The icon fonts' packages, which the build installs with npm into node_modules.
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new PhysicalFileProvider(Path.Combine(app.Environment.ContentRootPath, "node_modules")),
+    RequestPath = "/lib"
+});
 app.UseRouting();
 app.UseAuthentication();
 app.UseAuthorization();
