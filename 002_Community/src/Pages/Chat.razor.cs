@@ -35,9 +35,9 @@ namespace Community.Pages
             .WithAutomaticReconnect()
             .Build();
 
-            // Handler runs on a SignalR thread, so the re-render is marshalled through
-            // InvokeAsync.
-            hubConnection.On<string, string, string, DateTime>("ReceiveMessage", (id,name, message, time) =>
+            // Handler runs on a SignalR thread, so the list change and the re-render are
+            // marshalled through InvokeAsync.
+            hubConnection.On<string, string, string, DateTime>("ReceiveMessage", (id,name, message, time) => InvokeAsync(() =>
             {
                 messages.Add(new Message
                 {
@@ -46,8 +46,8 @@ namespace Community.Pages
                     Content = message,
                     SentAt = time
                 });
-                InvokeAsync(StateHasChanged);
-            });
+                StateHasChanged();
+            }));
 
             // A failed start leaves isConnected false, which makes Send do nothing rather than
             // throw.
