@@ -244,9 +244,16 @@ public class GroupTests(TestHost host)
         Assert.Equal(NotificationType.EventCreated, notification.Type);
         var eventId = notification.EventId!.Value;
 
+        var elsewhere = await NewGroupAsync(member, false);
         using (var memberCircuit = host.Circuit())
         using (var memberCtx = host.PageContext(memberCircuit, member))
         {
+            memberCtx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/group/{elsewhere.Id}?event={eventId}");
+            var other = OpenGroup(memberCtx, elsewhere.Id);
+            // The third render comes once the page has loaded and looked at ?event=.
+            other.WaitForState(() => other.RenderCount > 2);
+            Assert.Empty(other.FindAll(".modal"));
+
             memberCtx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/group/{group.Id}?event={eventId}");
             var details = memberCtx.Render<GroupDetail>(p => p.Add(x => x.GroupId, group.Id));
             details.WaitForAssertion(() => Assert.Equal(title, details.Find(".modal-title").TextContent));

@@ -169,7 +169,7 @@ public class ProfileTests(TestHost host)
         await items[2].ClickAsync(new());
         modal.WaitForAssertion(() => Assert.Contains($"{user.FullName}'s post", modal.Find(".dark-card").TextContent));
         Assert.Equal("Nice", modal.Find(".dark-card ~ .list-group .dark-list-item p").TextContent);
-        modal.Find("#newComment").Change("Thanks");
+        modal.Find("#newComment").Input("Thanks");
         await modal.Find(".modal-body .btn-primary").ClickAsync(new());
         modal.WaitForAssertion(() => Assert.Equal(["Thanks", "Nice"],
             modal.FindAll(".dark-card ~ .list-group .dark-list-item p").Select(e => e.TextContent)));

@@ -187,6 +187,7 @@ public class TimelineTests(TestHost host)
         var deleted = await posts.GetPostByIdAsync(post.Id);
         Assert.True(deleted.IsDeleted);
         Assert.NotNull(deleted.DeletedAt);
+        Assert.DoesNotContain(await posts.GetTimelinePostsForUserAsync(user.Id), p => p.Id == post.Id);
 
         var updated = await posts.UpdatePostAsync(new Post { Id = post.Id, Text = "Final", MediaType = "image", MediaData = "data:x" });
         Assert.Equal(("Final", "image", "data:x", false), (updated.Text, updated.MediaType, updated.MediaData, updated.IsDeleted));

@@ -53,6 +53,7 @@ namespace Community.Components
         private IGroupService GroupService { get; set; }
         
         private bool isLoading = true;
+        private int? loadedGroupId;
 
         private const string LoadingMarkup =
             "<div class=\"text-center\"><div class=\"spinner-border\" role=\"status\">" +
@@ -216,7 +217,7 @@ namespace Community.Components
             builder.CloseRegion();
         }
         
-        protected override async Task OnInitializedAsync()
+        protected override async Task OnParametersSetAsync()
         {
             await LoadModerators();
         }
@@ -224,7 +225,10 @@ namespace Community.Components
         private async Task LoadModerators()
         {
             isLoading = true;
+            // The page reused for another group's route drops the list it loaded for the last one.
+            if (loadedGroupId != null && loadedGroupId != GroupId) Moderators = null;
             Moderators ??= await GroupService.GetGroupModeratorsAsync(GroupId);
+            loadedGroupId = GroupId;
             isLoading = false;
         }
 

@@ -324,10 +324,9 @@ namespace Community.Components
             // The value is pushed to the browser on each render. When the field is cleared here,
             // the textarea is also cleared.
             builder.AddAttribute(127, "value", BindConverter.FormatValue(newCommentText));
-            // The binding fires on "change", which happens when the textarea loses focus. Until
-            // then newCommentText and the button's disabled state do not reflect what is being
-            // typed.
-            builder.AddAttribute(128, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => newCommentText = value, newCommentText));
+            // The binding fires on "input", so newCommentText and the button's disabled state
+            // follow each keystroke and the button is enabled before it is clicked.
+            builder.AddAttribute(128, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => newCommentText = value, newCommentText));
             // Tells the renderer that the browser edits "value" itself, which keeps the diff in
             // step with what the user typed.
             builder.SetUpdatesAttributeName("value");

@@ -51,6 +51,7 @@ namespace Community.Pages
 
         // SignalR connection
         private HubConnection hubConnection;
+        private bool disposed;
 
         private static string ProfileImageOrDefault(string profileImage)
         {
@@ -336,8 +337,8 @@ namespace Community.Pages
                     currentUser = new ApplicationUser { Id = currentUserId };
                 }
 
-                // Setup SignalR connection
-                await SetupSignalRConnection();
+                // Setup SignalR connection, unless the page was left while the users loaded
+                if (!disposed) await SetupSignalRConnection();
             }
             else
             {
@@ -360,8 +361,9 @@ namespace Community.Pages
 
                 Console.WriteLine("SignalR hub connection created");
 
-                // Register handler for incoming chat messages
-                hubConnection.On<string, string, string>("ReceiveChatMessage", async (content, senderName, senderId) =>
+                // Register handler for incoming chat messages; it runs on the renderer's dispatcher,
+                // so it never changes the list or reads selectedUser while the page renders.
+                hubConnection.On<string, string, string>("ReceiveChatMessage", (content, senderName, senderId) => InvokeAsync(async () =>
                 {
                     Console.WriteLine($"Received message: {content} from {senderName} ({senderId})");
 
@@ -403,7 +405,7 @@ namespace Community.Pages
                             await ScrollToBottom();
                         }
                     }
-                });
+                }));
 
                 await hubConnection.StartAsync();
                 Console.WriteLine("SignalR connection started successfully");
@@ -502,10 +504,10 @@ namespace Community.Pages
             if (string.IsNullOrWhiteSpace(newMessage) || currentChat == null)
                 return;
 
+            // The text is stored in trimmed form.
+            var messageContent = newMessage.Trim();
             try
             {
-                // The text is stored and compared in trimmed form.
-                var messageContent = newMessage.Trim();
                 // The input is cleared before the first await. An Enter pressed again while saving
                 // then sees empty text and returns instead of sending the text twice.
                 newMessage = ""; // Clear input field immediately
@@ -537,9 +539,7 @@ namespace Community.Pages
                 }
 
                 // Only add if there's no duplicate message (avoid double messages)
-                if (!messages.Any(m => m.Content == messageContent &&
-                                    m.SenderId == currentUserId &&
-                                    (DateTime.UtcNow - m.SentAt).TotalSeconds < 5))
+                if (!messages.Any(m => m.Id == savedMessage.Id))
                 {
                     messages.Add(savedMessage);
                     await ScrollToBottom();
@@ -547,6 +547,8 @@ namespace Community.Pages
             }
             catch (Exception ex)
             {
+                // The message was not saved, so its text goes back into the input.
+                newMessage = messageContent;
                 Console.WriteLine($"Error in SendMessage: {ex}");
             }
         }
@@ -576,6 +578,7 @@ namespace Community.Pages
 
         public async ValueTask DisposeAsync()
         {
+            disposed = true;
             // Null when the visitor was redirected or when setup threw before the builder
             // returned.
             if (hubConnection != null)

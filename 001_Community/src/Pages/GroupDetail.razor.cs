@@ -723,6 +723,7 @@ namespace Community.Pages
                 CreatorId = currentUser.Id,
                 EventDate = DateTime.Now.AddDays(1)
             };
+            errorMessage = null;
             showCreateEventModal = true;
         }
         
@@ -738,13 +739,15 @@ namespace Community.Pages
                 var format = "image/jpeg";
                 var resizedImageFile = await e.File.RequestImageFileAsync(format, 800, 600);
                 var buffer = new byte[resizedImageFile.Size];
-                await resizedImageFile.OpenReadStream(maxAllowedSize: 512000).ReadExactlyAsync(buffer);
+                await using var stream = resizedImageFile.OpenReadStream(maxAllowedSize: 512000);
+                await stream.ReadExactlyAsync(buffer);
                 var imageData = $"data:{format};base64,{Convert.ToBase64String(buffer)}";
                 newEvent.ImageData = imageData;
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error uploading image: {ex.Message}");
+                errorMessage = "Error uploading image: " + ex.Message;
+                Console.WriteLine(errorMessage);
             }
         }
         
@@ -758,7 +761,8 @@ namespace Community.Pages
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error creating event: {ex.Message}");
+                errorMessage = "Error creating event: " + ex.Message;
+                Console.WriteLine(errorMessage);
             }
         }
         
@@ -767,7 +771,7 @@ namespace Community.Pages
             try
             {
                 selectedEvent = await EventService.GetEventByIdAsync(eventId);
-                if (selectedEvent != null)
+                if (selectedEvent != null && selectedEvent.GroupId == GroupId)
                 {
                     isUserAttendingSelectedEvent = await EventService.IsUserAttendingEventAsync(eventId, currentUser.Id);
                     showEventDetailsModal = true;

@@ -19,7 +19,7 @@ namespace Community.Pages
     /// Routable page at /profile that shows the signed-in member's details, posts, groups and
     /// upcoming events. The render tree is built by hand, so every builder call carries a literal
     /// sequence number. Each number must stay fixed for its call site and increase in source order
-    /// within a method. Each helper owns its own slice of the 0–327 range. Renumbering or sharing a
+    /// within a method. Each helper owns its own slice of the 0–330 range. Renumbering or sharing a
     /// number between two call sites breaks how Blazor diffs one render against the next.
     /// </summary>
     [Microsoft.AspNetCore.Components.Route("/profile")]
@@ -237,7 +237,7 @@ namespace Community.Pages
 
             builder.OpenElement(64, "div");
             builder.AddAttribute(65, "class", "post-header");
-            if (post.User?.ProfileImage != null)
+            if (!string.IsNullOrEmpty(post.User?.ProfileImage))
             {
                 builder.OpenElement(66, "img");
                 builder.AddAttribute(67, "src", post.User.ProfileImage);
@@ -593,7 +593,7 @@ namespace Community.Pages
             builder.AddAttribute(243, "Model", (object)editUser);
             builder.AddAttribute(244, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, HandleValidSubmit));
             // The EditContext argument is not used. The form body renders into the builder
-            // EditForm passes in, using its own sequence slice 246–327.
+            // EditForm passes in, using its own sequence slice 246–330.
             builder.AddAttribute(245, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder => RenderEditForm(formBuilder)));
             builder.CloseComponent();
             builder.CloseElement();
@@ -721,6 +721,13 @@ namespace Community.Pages
             builder.AddContent(327, "Cancel");
             builder.CloseElement();
             builder.CloseElement();
+            if (message != null)
+            {
+                builder.OpenElement(328, "div");
+                builder.AddAttribute(329, "class", "alert alert-danger mt-3");
+                builder.AddContent(330, message);
+                builder.CloseElement();
+            }
         }
         
         protected override async Task OnInitializedAsync()
@@ -842,6 +849,7 @@ namespace Community.Pages
                 UserName = currentUser.UserName
             };
             
+            message = null;
             showEditProfileModal = true;
         }
         
@@ -852,8 +860,11 @@ namespace Community.Pages
         
         private async Task HandleValidSubmit()
         {
+            // The stored values come back if saving fails, so Cancel then leaves the header as
+            // it was.
+            var saved = (currentUser!.FullName, currentUser.PhoneNumber, currentUser.ProfileImage, currentUser.Bio, currentUser.Birthday);
             // Update the current user with the edit user's data
-            currentUser!.FullName = editUser!.FullName;
+            currentUser.FullName = editUser!.FullName;
             // Together with FullName above, only these five fields are copied back. Email and
             // UserName keep the values that were loaded.
             currentUser.PhoneNumber = editUser.PhoneNumber;
@@ -873,6 +884,7 @@ namespace Community.Pages
             }
             else
             {
+                (currentUser.FullName, currentUser.PhoneNumber, currentUser.ProfileImage, currentUser.Bio, currentUser.Birthday) = saved;
                 message = "Failed to update profile. Please try again.";
             }
         }

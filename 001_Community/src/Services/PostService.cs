@@ -106,7 +106,7 @@ namespace Community.Services
                 .Include(p => p.Comments).ThenInclude(c => c.Reactions)
                 .Include(p => p.Reactions)
                 .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
-                .Where(p => p.UserId == userId)
+                .Where(p => p.UserId == userId && !p.IsDeleted)
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }
@@ -121,7 +121,7 @@ namespace Community.Services
                 .Include(p => p.Comments).ThenInclude(c => c.Reactions)
                 .Include(p => p.Reactions)
                 .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
-                .Where(p => p.GroupId == groupId)
+                .Where(p => p.GroupId == groupId && !p.IsDeleted)
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }
@@ -140,7 +140,7 @@ namespace Community.Services
 
         /// <summary>
         /// The three conditions are OR-ed, so a post matching more than one still appears once;
-        /// deleted posts are not excluded.
+        /// deleted posts are left out.
         /// </summary>
         public async Task<IEnumerable<Post>> GetTimelinePostsForUserAsync(string userId)
         {
@@ -157,10 +157,10 @@ namespace Community.Services
                 .Include(p => p.Comments).ThenInclude(c => c.Reactions)
                 .Include(p => p.Reactions)
                 .Include(p => p.Questionnaire).ThenInclude(q => q!.Options).ThenInclude(o => o.Votes)
-                .Where(p =>
+                .Where(p => !p.IsDeleted && (
                     p.UserId == userId ||
                     p.GroupId == null ||
-                    (p.GroupId != null && p.Group!.Members.Any(m => m.Id == userId)))
+                    (p.GroupId != null && p.Group!.Members.Any(m => m.Id == userId))))
                 .OrderByDescending(p => p.CreatedAt)
                 .ToListAsync();
         }
