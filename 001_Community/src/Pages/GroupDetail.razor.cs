@@ -741,8 +741,7 @@ namespace Community.Pages
                 var buffer = new byte[resizedImageFile.Size];
                 await using var stream = resizedImageFile.OpenReadStream(maxAllowedSize: 512000);
                 await stream.ReadExactlyAsync(buffer);
-                var imageData = $"data:{format};base64,{Convert.ToBase64String(buffer)}";
-                newEvent.ImageData = imageData;
+                newEvent.ImageData = $"data:{format};base64,{Convert.ToBase64String(buffer)}";
             }
             catch (Exception ex)
             {

@@ -9,9 +9,7 @@ namespace Community.Services
         // gets all users an admin can view
         public async Task<List<ApplicationUser>> GetAllUsersAsync(string currentUserId, string searchTerm = "")
         {
-            var AllUsers = await _repository.GetAllUsersAsync(currentUserId, searchTerm);
-
-            return AllUsers.ToList();
+            return await _repository.GetAllUsersAsync(currentUserId, searchTerm);
         }
 
         // Gets or creates a chat
